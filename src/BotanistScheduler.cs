@@ -51,7 +51,7 @@ namespace SmartStorage
         /// Entry point from the employee hook. It records when the hook last fired, so Tick can
         /// step back while the hook is active.
         /// </summary>
-        internal static void OnEmployeeTick(Employee employee)
+        internal static void OnEmployeeTick(Employee __instance)
         {
             if (!Enabled())
             {
@@ -61,7 +61,7 @@ namespace SmartStorage
             LastHookTick = Time.realtimeSinceStartup;
             try
             {
-                Botanist botanist = employee == null ? null : employee.TryCast<Botanist>();
+                Botanist botanist = __instance == null ? null : __instance.TryCast<Botanist>();
                 if (botanist != null)
                 {
                     ProcessBotanist(botanist);
