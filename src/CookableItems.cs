@@ -14,6 +14,22 @@ namespace SmartStorage
         internal static void Reset() { Cache.Clear(); }
 
         /// <summary>
+        /// False for a missing item or definition. Otherwise the answer is computed once per item
+        /// definition and then read from the cache.
+        /// </summary>
+        internal static bool IsCookable(ItemInstance item)
+        {
+            if (item == null || item.Definition == null) return false;
+            IntPtr key = item.Definition.Pointer;
+            if (!Cache.TryGetValue(key, out bool cookable))
+            {
+                cookable = IsCookableUncached(item);
+                Cache[key] = cookable;
+            }
+            return cookable;
+        }
+
+        /// <summary>
         /// An item counts as cookable when its station item has a CookableModule in its module
         /// list, in its children (inactive ones included) or on itself. Anything that cannot be
         /// read counts as not cookable.
