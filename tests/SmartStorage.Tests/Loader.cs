@@ -1,3 +1,4 @@
+using System.Reflection;
 using MelonLoader;
 using Xunit;
 
@@ -30,7 +31,7 @@ internal static class Loader
     {
         _mod?.HarmonyInstance.UnpatchAll(_mod.HarmonyInstance.Id);
         Output.GetStringBuilder().Clear();
-        Type type = typeof(Main).Assembly.GetTypes().Single(t => t.IsSubclassOf(typeof(MelonMod)));
+        Type type = typeof(Main).Assembly.GetCustomAttribute<MelonInfoAttribute>().SystemType;
         _mod = (MelonMod)Activator.CreateInstance(type);
         _mod.OnInitializeMelon();
         return Mod;
