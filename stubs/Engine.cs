@@ -100,6 +100,14 @@ namespace UnityEngine
             return null;
         }
 
+        public T[] GetComponents<T>() where T : Component
+        {
+            List<T> found = new List<T>();
+            foreach (Component component in _components)
+                if (component is T match && !component.Destroyed) found.Add(match);
+            return found.ToArray();
+        }
+
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component
         {
             if (includeInactive || activeSelf)

@@ -179,7 +179,13 @@ namespace Il2CppScheduleOne.Employees
 
         public bool CanWork() => !Fired && AssignedProperty != null;
 
-        public virtual bool IsAnyWorkInProgress() => MoveItemBehaviour.Active;
+        /// <summary>True while any of the employee's behaviours is active.</summary>
+        public bool IsAnyWorkInProgress()
+        {
+            foreach (Behaviour behaviour in gameObject.GetComponents<Behaviour>())
+                if (behaviour.Active) return true;
+            return false;
+        }
 
         /// <summary>The employee's tick: a started move carries its items.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -246,8 +252,6 @@ namespace Il2CppScheduleOne.Employees
             base.Awake();
             _useSpawnStationBehaviour = gameObject.AddComponent<UseSpawnStationBehaviour>();
         }
-
-        public override bool IsAnyWorkInProgress() => base.IsAnyWorkInProgress() || _useSpawnStationBehaviour.Active;
 
         /// <summary>The configured supplies storage, as a transit entity.</summary>
         internal ITransitEntity Supplies => configuration.Supplies.SelectedObject?.TryCast<ITransitEntity>();

@@ -4,10 +4,12 @@ using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.StationFramework;
 using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI;
 using UnityEngine;
@@ -82,6 +84,29 @@ internal sealed class Scene
         return new QualityItemInstance(Definition(id), quantity, EQuality.Standard);
     }
 
+    /// <summary>A recipe with one ingredient group for each argument; "a|b" is a group of a or b.</summary>
+    internal StationRecipe Recipe(string id, params string[] groups)
+    {
+        StationRecipe recipe = new() { RecipeID = id };
+        foreach (string group in groups)
+        {
+            StationRecipe.IngredientQuantity ingredient = new();
+            foreach (string item in group.Split('|')) ingredient.Items.Add(Definition(item));
+            recipe.Ingredients.Add(ingredient);
+        }
+        return recipe;
+    }
+
+    internal static StationRecipeField RecipeField(ChemistryStation station) =>
+        ((ChemistryStationConfiguration)station.Configuration).Recipe;
+
+    internal static SlotFilter Whitelist(params string[] ids)
+    {
+        SlotFilter filter = new() { Type = SlotFilter.EType.Whitelist, ItemIDs = new Il2CppSystem.Collections.Generic.List<string>() };
+        foreach (string id in ids) filter.ItemIDs.Add(id);
+        return filter;
+    }
+
     /// <summary>A placed storage at x on the property, one slot for each stack and one empty slot.</summary>
     internal PlaceableStorageEntity Shelf(float x, params ItemInstance[] items) => Shelf(Property, x, items);
 
@@ -149,9 +174,12 @@ internal sealed class Scene
         for (float t = 0f; t < seconds; t += 0.25f) Frame(0.25f, ticks);
     }
 
-    /// <summary>What a slot holds, as "id xN", or "" when empty.</summary>
-    internal static string Held(ItemSlot slot) =>
-        slot.ItemInstance == null ? "" : slot.ItemInstance.Definition.ID + " x" + slot.Quantity;
+    /// <summary>What each slot holds, as "id xN", or "" when empty.</summary>
+    internal static string[] Held(params ItemSlot[] slots) =>
+        slots.Select(s => s.ItemInstance == null ? "" : s.ItemInstance.Definition.ID + " x" + s.Quantity).ToArray();
+
+    internal static string[] Held(Il2CppSystem.Collections.Generic.List<ItemSlot> slots) =>
+        Held(Enumerable.Range(0, slots.Count).Select(i => slots[i]).ToArray());
 
     private static void Fill(StorageEntity storage, ItemInstance[] items)
     {
