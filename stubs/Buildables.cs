@@ -25,11 +25,11 @@ namespace Il2CppScheduleOne.EntityFramework
 
         public EntityConfiguration Configuration { get; protected set; }
 
-        /// <summary>A new slot, listed as an input, an output or neither.</summary>
+        /// <summary>A new slot, listed as an input or an output.</summary>
         protected ItemSlot Slot(ItemSlots list)
         {
             ItemSlot slot = new ItemSlot();
-            list?.Add(slot);
+            list.Add(slot);
             return slot;
         }
     }

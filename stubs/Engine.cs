@@ -320,12 +320,11 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None,
-            ColorTint,
         }
 
         public Graphic targetGraphic { get; set; }
 
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Transition transition { get; set; }
     }
 
     public class Toggle : Selectable
@@ -362,10 +361,6 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : MonoBehaviour
-    {
-    }
-
-    public class VerticalLayoutGroup : LayoutGroup
     {
     }
 

@@ -26,7 +26,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         }
 
         /// <summary>The object that was made with this pointer, or null.</summary>
-        public static Il2CppObjectBase Resolve(IntPtr pointer)
+        internal static Il2CppObjectBase Resolve(IntPtr pointer)
         {
             return Objects.TryGetValue(pointer, out Il2CppObjectBase obj) ? obj : null;
         }
@@ -54,11 +54,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => _items.Length;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => new Il2CppReferenceArray<T>(items);
     }
@@ -108,11 +104,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item) => _items.Add(item);
 

@@ -69,7 +69,7 @@ namespace Il2CppScheduleOne.Management
 
         public ITransitEntity Destination { get; }
 
-        public bool Destroyed { get; private set; }
+        internal bool Destroyed { get; private set; }
 
         public void Destroy() { Destroyed = true; }
     }

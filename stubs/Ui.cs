@@ -34,11 +34,7 @@ namespace Il2CppScheduleOne.UI
 
         /// <summary>The player opens a storage.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void Open(StorageEntity entity, Il2CppSystem.Action onClose)
-        {
-            IsOpen = true;
-            if (TitleLabel != null) TitleLabel.text = entity.name;
-        }
+        public virtual void Open(StorageEntity entity, Il2CppSystem.Action onClose) { IsOpen = true; }
 
         public void Close() { IsOpen = false; }
     }
