@@ -115,6 +115,8 @@ internal static class StoragePermissions
             return ;
         }
 
+        // Changes still pending for the previous save are written to its file before the switch.
+        Flush() ;
         _loadedFolder = folder ;
         Load() ;
     }

@@ -91,12 +91,15 @@ public class StorageTests
     {
         var scene = new Scene();
         var shelf = scene.Shelf(0f);
+        string first = scene.SaveName;
         scene.Open(shelf);
         scene.Checkbox.isOn = false;
 
         File.WriteAllText(Scene.SaveFile("Broken"), "not json");
         scene.Load.LoadedGameFolderPath = Path.Combine("Saves", "Broken");
         scene.Frames(2f);
+        // The change made just before the switch is written to the save it was made in.
+        Assert.Contains("\"" + shelf.GUID + "\": false", File.ReadAllText(Scene.SaveFile(first)));
         Assert.Contains("[Error] [The Employees Know] Could not read Broken.json", Loader.Log);
         Assert.Equal("not json", File.ReadAllText(Scene.SaveFile("Broken")));
         Assert.True(StoragePermissions.IsAllowed(shelf.GUID));
