@@ -488,8 +488,10 @@ namespace SmartStorage
             {
                 if (__result != null && SupplyLockerBlocked(__instance))
                 {
+                    // A choice is dropped only when it is the barred locker itself.
+                    if (TryGetChosen(__instance, out Chosen barred) && barred.Storage.Transit.Pointer == __result.Pointer)
+                        ChosenByBotanist.Remove(__instance.Pointer);
                     __result = null;
-                    ChosenByBotanist.Remove(__instance.Pointer);
                 }
                 if (TryGetChosen(__instance, out Chosen chosen))
                 {

@@ -50,6 +50,8 @@ public class BotanistTests
         var supplies = scene.Shelf(9f, scene.Item("soil", 5));
         botanist.configuration.Supplies.SelectedObject = supplies;
         var other = scene.Shelf(1f, scene.Item("soil", 5));
+        // Nearer still, a storage holding nothing the pot needs.
+        scene.Shelf(0f, scene.Item("pot", 1));
         if (suppliesBlocked) Block(scene, supplies);
         if (otherBlocked) Block(scene, other);
 
