@@ -115,7 +115,7 @@ namespace SmartStorage
             {
                 return false;
             }
-            LogPhase2(botanist, "fill spawn station from " + best.Name + " (" + bestAmount + " item(s)).");
+            LogAction(botanist, "fill spawn station from " + best.Name + " (" + bestAmount + " item(s)).");
             return true;
         }
 

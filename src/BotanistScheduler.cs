@@ -25,7 +25,7 @@ namespace SmartStorage
         /// at Msg level. Later action lines go to Debug.
         /// </summary>
         private static readonly HashSet<IntPtr> LoggedStartup = new HashSet<IntPtr>();
-        private static readonly HashSet<IntPtr> Phase2Logged = new HashSet<IntPtr>();
+        private static readonly HashSet<IntPtr> LoggedFirstAction = new HashSet<IntPtr>();
         private static readonly Dictionary<IntPtr, StorageCacheEntry> StorageCache = new Dictionary<IntPtr, StorageCacheEntry>();
         private static readonly List<Botanist> CachedBotanists = new List<Botanist>();
 
@@ -39,7 +39,7 @@ namespace SmartStorage
         {
             NextCheck.Clear();
             LoggedStartup.Clear();
-            Phase2Logged.Clear();
+            LoggedFirstAction.Clear();
             StorageCache.Clear();
             CachedBotanists.Clear();
             NextScan = 0f;
@@ -306,7 +306,7 @@ namespace SmartStorage
 
                 if (BotanistDryableMover.TryMove(botanist, move, source, sourceSlot, dryable, rack, amount))
                 {
-                    LogPhase2(botanist, "load drying rack from " + source.Name + " (" + amount + " item(s)).");
+                    LogAction(botanist, "load drying rack from " + source.Name + " (" + amount + " item(s)).");
                     return true;
                 }
             }
@@ -360,7 +360,7 @@ namespace SmartStorage
                     {
                         useStation.Enable();
                     }
-                    LogPhase2(botanist, "use spawn station.");
+                    LogAction(botanist, "use spawn station.");
                     return true;
                 }
                 catch (Exception ex)
@@ -446,9 +446,9 @@ namespace SmartStorage
             catch { return 0; }
         }
 
-        private static void LogPhase2(Botanist botanist, string message)
+        private static void LogAction(Botanist botanist, string message)
         {
-            if (Phase2Logged.Add(botanist.Pointer))
+            if (LoggedFirstAction.Add(botanist.Pointer))
             {
                 Log.Msg("[The Employees Know] botanist " + SafeName(botanist) + ": " + message);
             }
