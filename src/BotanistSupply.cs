@@ -299,8 +299,7 @@ namespace SmartStorage
                         continue;
                     try
                     {
-                        bool is_dryable = ItemFilter_Dryable.IsItemDryable(item);
-                        if (!is_dryable) continue;
+                        if (!ItemFilter_Dryable.IsItemDryable(item)) continue;
                     }
                     catch { continue; }
                     QualityItemInstance quality = item.TryCast<QualityItemInstance>();
@@ -367,10 +366,10 @@ namespace SmartStorage
 
                     ItemInstance item = slot.ItemInstance;
                     if (item == null || item.Definition == null) continue;
-                    bool is_dryable;
-                    try { is_dryable = ItemFilter_Dryable.IsItemDryable(item); }
+                    bool isDryable;
+                    try { isDryable = ItemFilter_Dryable.IsItemDryable(item); }
                     catch { continue; }
-                    if (!is_dryable) continue;
+                    if (!isDryable) continue;
 
                     QualityItemInstance quality = item.TryCast<QualityItemInstance>();
                     if (quality == null) continue;
@@ -425,7 +424,7 @@ namespace SmartStorage
             if (!Enabled()) return true;
             try
             {
-                if (!ChooseForContainer(__instance, __0, out ItemSlot slot)) return true;
+                if (!ChooseForContainer(__instance, __0, out _)) return true;
                 __result = true;
                 return false;
             }
@@ -444,7 +443,7 @@ namespace SmartStorage
             if (!Enabled()) return true;
             try
             {
-                if (!ChooseForContainer(__instance, __0, out ItemSlot slot)) return true;
+                if (!ChooseForContainer(__instance, __0, out _)) return true;
                 __result = true;
                 return false;
             }
@@ -739,8 +738,8 @@ namespace SmartStorage
             {
                 try
                 {
-                    PropertyInfo field = AccessTools.Property(typeof(GrowContainerBehaviour), "_botanist");
-                    Botanist result = field == null ? null : field.GetValue(behaviour, null) as Botanist;
+                    PropertyInfo prop = AccessTools.Property(typeof(GrowContainerBehaviour), "_botanist");
+                    Botanist result = prop == null ? null : prop.GetValue(behaviour, null) as Botanist;
                     if (result != null) BotanistCache[behaviour.Pointer] = result;
                     return result;
                 }
