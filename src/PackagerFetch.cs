@@ -49,15 +49,15 @@ internal static class PackagerFetch
 
         try
         {
-            if (((Employee)__instance).Fired) return;
-            if (!((Employee)__instance).CanWork()) return;
-            Il2CppScheduleOne.NPCs.Behaviour.MoveItemBehaviour move = ((Employee)__instance).MoveItemBehaviour;
+            if (__instance.Fired) return;
+            if (!__instance.CanWork()) return;
+            Il2CppScheduleOne.NPCs.Behaviour.MoveItemBehaviour move = __instance.MoveItemBehaviour;
             if (move == null) return;
             if (move.Active) return;
             // The game prepared a transit route for this packager in this same frame, so the move
             // is left to that route.
             if (RouteFrame.TryGetValue(__instance.Pointer, out int frame) && frame == Time.frameCount) return;
-            if (((Employee)__instance).IsAnyWorkInProgress()) return;
+            if (__instance.IsAnyWorkInProgress()) return;
 
             PackagerConfiguration configuration = __instance.configuration;
             if (configuration == null) return;
@@ -79,7 +79,7 @@ internal static class PackagerFetch
         }
     }
 
-    internal static void GetTransitRouteReadyPostfix(Packager __instance, Il2CppScheduleOne.Management.AdvancedTransitRoute __result)
+    internal static void GetTransitRouteReadyPostfix(Packager __instance, AdvancedTransitRoute __result)
     {
         // Records the frame only when a route was actually returned.
         if (__instance != null && __result != null)
@@ -96,7 +96,7 @@ internal static class PackagerFetch
         {
             PackagingStation station = stations[i];
             if (station == null) continue;
-            Il2CppScheduleOne.Management.ITransitEntity transit = station.TryCast<Il2CppScheduleOne.Management.ITransitEntity>();
+            ITransitEntity transit = station.TryCast<ITransitEntity>();
             if (transit == null) continue;
             // The packaging slot is always a target. Only the product slot is gated by the mode.
             AddSlot(targets, transit, station.PackagingSlot);
@@ -117,7 +117,7 @@ internal static class PackagerFetch
         {
             BrickPress press = presses[i];
             if (press == null) continue;
-            Il2CppScheduleOne.Management.ITransitEntity transit = press.TryCast<Il2CppScheduleOne.Management.ITransitEntity>();
+            ITransitEntity transit = press.TryCast<ITransitEntity>();
             if (transit == null) continue;
             Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<ItemSlot> slots = press.ProductSlots;
             if (slots == null) continue;
@@ -138,7 +138,7 @@ internal static class PackagerFetch
 
     private static void AddTargets(
         List<TargetRef> targets,
-        Il2CppScheduleOne.Management.ITransitEntity transit,
+        ITransitEntity transit,
         Il2CppSystem.Collections.Generic.List<ItemSlot> slots)
     {
         if (slots == null) return;
@@ -176,7 +176,7 @@ internal static class PackagerFetch
         }
     }
 
-    private static void AddSlot(List<TargetRef> targets, Il2CppScheduleOne.Management.ITransitEntity entity, ItemSlot slot)
+    private static void AddSlot(List<TargetRef> targets, ITransitEntity entity, ItemSlot slot)
     {
         if (slot == null) return;
         targets.Add(new TargetRef { Entity = entity, Slot = slot });

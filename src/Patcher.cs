@@ -78,9 +78,7 @@ internal static class Patcher
                 Log.Warning("[The Employees Know] Patch target not found: " + type.Name + "." + name + ". The mod will skip this hook.");
                 return false;
             }
-            harmony.Patch(method,
-                prefix: prefix != null ? prefix : null,
-                postfix: postfix != null ? postfix : null);
+            harmony.Patch(method, prefix: prefix, postfix: postfix);
             Log.Msg("[The Employees Know] Patched " + type.Name + "." + name + ".");
             return true;
         }
