@@ -153,21 +153,19 @@ internal static class ChainMover
                 continue;
             }
 
-            int take = amount;
-            if (take < 1) take = 1;
             // The route is recorded before the move starts. This also destroys an older owned
             // route for this station that is being replaced.
             StoreRoute(source.Station.Pointer, route, ownRoute);
 
             try
             {
-                move.Initialize(route, item.GetCopy(1), take, false);
+                move.Initialize(route, item.GetCopy(1), amount, false);
                 move.Enable();
                 // The 5 s reservation covers the gap before the started move has emptied the
                 // output slot.
                 Reserved[source.Station.Pointer] = now + 5f;
                 Watches.Remove(source.Station.Pointer);
-                Log.Debug("chain move: " + take + "x " + item.Definition.ID +
+                Log.Debug("chain move: " + amount + "x " + item.Definition.ID +
                     " from " + SafeName(source.Station) +
                     " to " + SafeName(source.Destination));
                 // At most one move is started per call.
