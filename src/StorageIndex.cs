@@ -147,7 +147,7 @@ internal static partial class StorageIndex
         // about again.
         CleanupReservations() ;
 
-        // 1. The vanilla selected supply storage, if we can read it and it has the item.
+        // The vanilla selected supply storage, if we can read it and it has the item.
         if (Config.PreferVanillaSupply == null || Config.PreferVanillaSupply.Value)
         {
             // Any failure in this step is logged and swallowed, and the general search below still
@@ -205,7 +205,7 @@ internal static partial class StorageIndex
             best = s ;
             bestSlot = slot ;
             bestDist = d ;
-            bestPriority = pri  ;
+            bestPriority = pri ;
         }
 
         if (best == null) return false ;
