@@ -17,10 +17,9 @@ namespace SmartStorage
             {
                 // "auto" or a blank value follows the operating system UI language, with "en" when
                 // no culture is available.
-                string culture = CultureInfo.CurrentUICulture == null
+                pref = CultureInfo.CurrentUICulture == null
                     ? "en"
                     : (CultureInfo.CurrentUICulture.TwoLetterISOLanguageName ?? "en").ToLowerInvariant();
-                pref = culture;
             }
             // Only the two-letter language code is used, so values like zh-cn map to zh.
             if (pref.Length > 2) pref = pref.Substring(0, 2);
